@@ -4,6 +4,7 @@ using System;
 using HarmonyLib;
 using UnityEngine;
 using System.IO;
+using System.Globalization;
 
 namespace VehicleFirstPersonCamera
 {
@@ -56,8 +57,8 @@ namespace VehicleFirstPersonCamera
 
         /// <summary>
         /// Filled by every DisableAllPossibleObjects call and emptied only by
-        /// RestoreAllPossibleObjects. An object hidden twice is stored twice, and the later entry
-        /// records it as inactive.
+        /// RestoreAllPossibleObjects. An object hidden twice is stored twice, and only the earlier
+        /// entry holds its state from before it was hidden.
         /// </summary>
         private static List<GameObjectActiveState> storedActiveStates = new List<GameObjectActiveState>();
 
@@ -99,12 +100,10 @@ namespace VehicleFirstPersonCamera
                     string name = node.Attributes["name"] != null ? node.Attributes["name"].Value : "";
                     if (!string.IsNullOrEmpty(name))
                     {
-                        // A missing coordinate attribute counts as 0. float.Parse uses the current
-                        // culture, so a comma-decimal locale reads "1.5" differently or throws,
-                        // which ends the loop.
-                        float x = float.Parse(node.Attributes["x"]?.Value ?? "0");
-                        float y = float.Parse(node.Attributes["y"]?.Value ?? "0");
-                        float z = float.Parse(node.Attributes["z"]?.Value ?? "0");
+                        // A missing coordinate attribute counts as 0.
+                        float x = float.Parse(node.Attributes["x"]?.Value ?? "0", CultureInfo.InvariantCulture);
+                        float y = float.Parse(node.Attributes["y"]?.Value ?? "0", CultureInfo.InvariantCulture);
+                        float z = float.Parse(node.Attributes["z"]?.Value ?? "0", CultureInfo.InvariantCulture);
                         vehicleCameraOffsets[name] = new Vector3(x, y, z);
                     }
                 }
@@ -570,13 +569,14 @@ namespace VehicleFirstPersonCamera
         }
 
         /// <summary>
-        /// Restores the saved states in insertion order, so for duplicate entries the last one
-        /// recorded wins.
+        /// Restores the saved states from the last recorded to the first, so for duplicate entries
+        /// the earliest one recorded wins.
         /// </summary>
         private static void RestoreAllPossibleObjects()
         {
-            foreach (var state in storedActiveStates)
+            for (int i = storedActiveStates.Count - 1; i >= 0; i--)
             {
+                var state = storedActiveStates[i];
                 if (state.go != null)
                     state.go.SetActive(state.wasActive);
             }
