@@ -139,8 +139,7 @@ namespace UnityEngine
 
     public enum ParticleSystemStopBehavior
     {
-        StopEmittingAndClear,
-        StopEmitting
+        StopEmittingAndClear
     }
 
     public class ParticleSystem : Component
@@ -188,7 +187,7 @@ namespace UnityEngine
     {
         public static float Clamp(float value, float min, float max)
         {
-            return value < min ? min : value > max ? max : value;
+            return Math.Clamp(value, min, max);
         }
     }
 
