@@ -75,7 +75,8 @@ namespace VehicleFirstPersonCamera
 
         /// <summary>
         /// Rebuilds the name-to-offset map from the XML file. A missing file leaves the map empty.
-        /// A load or parse error keeps any entries already added before it.
+        /// A load or parse error is written to the console and keeps any entries already added
+        /// before it.
         /// </summary>
         public static void ReloadOffsets()
         {
@@ -108,8 +109,9 @@ namespace VehicleFirstPersonCamera
                     }
                 }
             }
-            catch
+            catch (Exception e)
             {
+                SdtdConsole.Instance.Output("[VehicleCameraMod] Failed to load offsets: " + e.Message);
             }
         }
 
@@ -339,7 +341,9 @@ namespace VehicleFirstPersonCamera
 
             if (player == null) return;
 
-            var allLights = player.GetComponentsInChildren<Light>(true);
+            // Lamps moved onto the camera are no longer under the player while seated.
+            var allLights = new List<Light>(player.GetComponentsInChildren<Light>(true));
+            allLights.AddRange(player.m_vp_FPCamera.Transform.GetComponentsInChildren<Light>(true));
             foreach (var light in allLights)
             {
                 if (light.transform.name == "flashlight_lightSource")
@@ -538,7 +542,7 @@ namespace VehicleFirstPersonCamera
 
         /// <summary>
         /// The whole subtree is searched, so children of a hidden object are recorded and
-        /// deactivated too.
+        /// deactivated too, except inside lamps on the camera.
         /// </summary>
         private static void DisableAllPossibleObjects(Transform root)
         {
@@ -556,6 +560,16 @@ namespace VehicleFirstPersonCamera
                     if (nameLower.Contains(keyword))
                     {
                         isTarget = true;
+                        break;
+                    }
+                }
+
+                // Lamps moved onto the camera stay active so they light the seat view.
+                foreach (var lamp in lampTransforms)
+                {
+                    if (lamp != null && lamp.parent == player.m_vp_FPCamera.Transform && t.IsChildOf(lamp))
+                    {
+                        isTarget = false;
                         break;
                     }
                 }

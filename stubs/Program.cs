@@ -22,6 +22,7 @@ namespace GameStandIn
         public Light flashlight;
         public ParticleSystem dust;
         public MeshRenderer headlamp;
+        public Light headlampLight;
 
         public static void Main(string[] args)
         {
@@ -95,6 +96,7 @@ namespace GameStandIn
             dust = AddPart<ParticleSystem>("dust", player.transform);
             headlamp = AddPart<MeshRenderer>("headlamp", player.transform);
             headlamp.transform.localPosition = new Vector3(0f, 1.8f, 0.1f);
+            headlampLight = AddPart<Light>("headlamp_light", headlamp.transform);
         }
 
         /// <summary>
@@ -181,7 +183,7 @@ namespace GameStandIn
             string pitch = camera.m_Pitch.ToString(CultureInfo.InvariantCulture);
             return $"camera on {cam.parent?.name} at {cam.localPosition}, pitch {pitch}, head {(head.enabled ? "shown" : "hidden")}, " +
                 $"flashlight {(flashlight.enabled && IsActive(flashlight.gameObject) ? "on" : "off")}, dust {(dust.isPlaying ? "playing" : "stopped")}, " +
-                $"headlamp on {headlamp.transform.parent?.name}, {parts.Count(p => !p.activeSelf)} objects inactive";
+                $"headlamp {(headlampLight.enabled && IsActive(headlampLight.gameObject) ? "lit" : "dark")} on {headlamp.transform.parent?.name}, {parts.Count(p => !p.activeSelf)} objects inactive";
         }
     }
 }

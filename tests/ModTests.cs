@@ -96,8 +96,8 @@ namespace VehicleFirstPersonCamera.Tests
             AssertSeatView("vehicleMotorcycle", "(0, 1.3, -0.3)");
             Assert.False(game.head.enabled || game.hair.enabled || game.headlamp.enabled);
             Assert.Same(Camera, game.headlamp.transform.parent);
-            Assert.False(game.flashlight.enabled || game.dust.isPlaying);
-            Assert.False(game.flashlight.gameObject.activeSelf || game.dust.gameObject.activeSelf);
+            Assert.False(game.flashlight.enabled || game.dust.isPlaying || game.dust.gameObject.activeSelf);
+            Assert.True(game.headlampLight.enabled && game.headlampLight.gameObject.activeSelf);
         }
 
         [Fact]
@@ -154,7 +154,8 @@ namespace VehicleFirstPersonCamera.Tests
             game.Run("equip");
 
             Assert.False(game.head.enabled || game.hair.enabled);
-            Assert.False(game.flashlight.enabled && game.flashlight.gameObject.activeSelf);
+            Assert.False(game.flashlight.enabled);
+            Assert.True(game.headlampLight.enabled && game.headlampLight.gameObject.activeSelf);
         }
 
         [Fact]

@@ -20,8 +20,8 @@ namespace VehicleFirstPersonCamera.Commands
         }
 
         /// <summary>
-        /// Reports success even when the file is missing or fails to parse, because ReloadOffsets
-        /// swallows errors.
+        /// Reports success even when the file is missing, and after the error line when it fails
+        /// to parse.
         /// </summary>
         public override void Execute(List<string> args, CommandSenderInfo _senderInfo)
         {
