@@ -456,9 +456,9 @@ namespace VehicleFirstPersonCamera
                 if (lamp == null)
                     continue;
                 // Lamps with no recorded parent are skipped rather than left unparented.
-                if (!originalParents.TryGetValue(lamp, out Transform originalParent))
+                if (!originalParents.TryGetValue(lamp, out Transform lampParent))
                     continue;
-                lamp.SetParent(originalParent);
+                lamp.SetParent(lampParent);
                 if (originalLocalPositions.TryGetValue(lamp, out Vector3 pos))
                     lamp.localPosition = pos;
                 if (originalLocalRotations.TryGetValue(lamp, out Quaternion rot))
