@@ -38,10 +38,10 @@ namespace VehicleFirstPersonCamera
 
         private static Dictionary<string, Vector3> vehicleCameraOffsets = new Dictionary<string, Vector3>();
         /// <summary>
-        /// Resolved once by the static initializer, so VehicleCameraMod.modsFolderPath must be set
+        /// Resolved once by the static initializer, so VehicleCameraMod.modFolderPath must be set
         /// before CameraPatch is first touched, or Path.Combine gets a null first part.
         /// </summary>
-        public static readonly string configPath = Path.Combine(VehicleCameraMod.modsFolderPath, "Features", "VehicleCameraOffsets.xml");
+        public static readonly string configPath = Path.Combine(VehicleCameraMod.modFolderPath, "Features", "VehicleCameraOffsets.xml");
 
         /// <summary>
         /// True means the seat offset view is in use. It is left untouched when entering a vehicle

@@ -6,7 +6,7 @@ namespace VehicleFirstPersonCamera
 {
     public class VehicleCameraMod : IModApi
     {
-        public static string modsFolderPath;
+        public static string modFolderPath;
 
         /// <summary>
         /// The mod path must be assigned before any patch can fire, because CameraPatch's static
@@ -16,7 +16,7 @@ namespace VehicleFirstPersonCamera
         {
             var harmony = new Harmony("com.vehicle.firstpersoncamera");
 
-            modsFolderPath = mod.Path;
+            modFolderPath = mod.Path;
 
             harmony.Patch(
                 AccessTools.Method(typeof(EntityPlayerLocal), "AttachToEntity"),
