@@ -280,7 +280,7 @@ namespace VehicleFirstPersonCamera
 
             foreach (var t in allTransforms)
             {
-                if (t.name.Equals("CameraNode", System.StringComparison.OrdinalIgnoreCase))
+                if (t.name.Equals("CameraNode", StringComparison.OrdinalIgnoreCase))
                 {
                     headBoneTransform = t;
                     break;
